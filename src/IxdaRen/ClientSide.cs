@@ -1,14 +1,11 @@
-using Splatform;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
-using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using HarmonyLib;
 using IxdaRen.Core;
 namespace IxdaRen

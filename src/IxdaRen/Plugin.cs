@@ -4,8 +4,6 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Managers;
 using Jotunn.Utils;
 namespace IxdaRen
 {

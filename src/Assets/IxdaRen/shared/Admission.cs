@@ -3,6 +3,12 @@ using System.Linq;
 
 namespace IxdaRen.Core
 {
+    /// <summary>What the server's answer carries as its sequence: a copy or none, and the import offer and its outcome.</summary>
+    public enum LoadMode { Normal = 0, ImportAllowed = 1, Imported = 2, ImportFailed = 3 }
+
+    /// <summary>What the client does with the server's answer.</summary>
+    public enum JoinDecision { UseServerCopy, AcceptNew, Import, RefuseHasProgress }
+
     /// <summary>New-account and one-character rules evaluated where they are enforced.</summary>
     public static class Admission
     {
