@@ -26,6 +26,7 @@ namespace IxdaRen.Tests
         static Host()
         {
             Paths.ConfigPath = Path.Combine(Root, "BepInEx", "config");
+            SaveSystem.SaveDataPath = Path.Combine(Root, "start");
             Console.SetOut(Output);
             new GameObject("IxdaRen").AddComponent<Plugin>();
             new GameObject("ObjectDB").AddComponent<ObjectDB>();
@@ -106,16 +107,47 @@ namespace IxdaRen.Tests
             var profile = new PlayerProfile("made_" + Guid.NewGuid().ToString("N"), FileHelpers.FileSource.Local);
             profile.SetName(name);
             profile.m_firstSpawn = firstSpawn;
-            var player = new Player();
-            player.GiveDefaultItems();
-            setup?.Invoke(player);
-            profile.SavePlayerData(player);
+            profile.SavePlayerData(NewPlayer(setup));
             var worldData = Traverse.Create(profile).Field("m_worldData").GetValue<System.Collections.IDictionary>();
             for (long world = 1; world <= worlds; world++) worldData[world] = new PlayerProfile.WorldPlayerData { m_haveLogoutPoint = true };
             profile.Save();
             byte[] data = ProfileFile.Unframe(File.ReadAllBytes(profile.GetPath()));
             File.Delete(profile.GetPath());
             return data;
+        }
+
+        /// <summary>Player data as the game's Player.Save writes it.</summary>
+        public static byte[] PlayerData(Action<Player> setup = null)
+        {
+            var pkg = new ZPackage();
+            NewPlayer(setup).Save(pkg);
+            return pkg.GetArray();
+        }
+
+        static Player NewPlayer(Action<Player> setup)
+        {
+            var player = new Player();
+            player.GiveDefaultItems();
+            setup?.Invoke(player);
+            return player;
+        }
+
+        /// <summary>What a character gains by playing: items, a recipe, a guardian power, food and a skill.</summary>
+        public static void Progress(Player player)
+        {
+            player.GetInventory().AddItem("Wood", 20);
+            player.GetSkills().RaiseSkill(Skills.SkillType.Run, 20f);
+            Traverse.Create(player).Field("m_knownRecipes").GetValue<List<string>>().Add("Recipe_Club");
+            Traverse.Create(player).Field("m_guardianPower").SetValue("GP_Eikthyr");
+            Traverse.Create(player).Field("m_foods").GetValue<Dictionary<string, float>>()["CookedMeat"] = 600f;
+        }
+
+        /// <summary>The player data stored in a character file.</summary>
+        public static PlayerDataView Stored(string file)
+        {
+            var profile = new PlayerProfile(file, FileHelpers.FileSource.Local);
+            Assert.True(profile.Load());
+            return PlayerDataView.Parse(ServerSide.PlayerDataRef(profile));
         }
 
         /// <summary>Writes a character file, as the game's own saving would.</summary>
