@@ -40,10 +40,10 @@ namespace IxdaRen.Tests
         /// <summary>A new save folder, an empty log and the settings as bound.</summary>
         public static void Fresh()
         {
+            if (Game.instance != null && !Game.instance.IsShuttingDown()) Game.instance.Logout(false, false);
+            ZNet.instance?.Shutdown();
             foreach (Peer peer in Peers) peer.Socket.Close();
             Peers.Clear();
-            ZNet.instance?.Shutdown();
-            if (Game.instance != null && !Game.instance.IsShuttingDown()) Game.instance.Logout(false, false);
             SaveSystem.SaveDataPath = Path.Combine(Root, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Characters);
             Output.GetStringBuilder().Clear();
@@ -217,18 +217,19 @@ namespace IxdaRen.Tests
                 Rpc.Invoke("PeerInfo", info);
             }
 
-            /// <summary>A message in the plugin's transport form: deflated parts.</summary>
+            /// <summary>A message in the plugin's transport form: deflated parts, or one empty part of none.</summary>
             public void Send(string rpc, long sequence, byte[] data)
             {
-                List<byte[]> parts = Chunks.Split(Chunks.Deflate(data));
-                for (int i = 0; i < parts.Count; i++)
+                List<byte[]> parts = data.Length == 0 ? new List<byte[]>() : Chunks.Split(Chunks.Deflate(data));
+                m_messageId++;
+                for (int i = 0; i < parts.Count || i == 0; i++)
                 {
                     var pkg = new ZPackage();
-                    pkg.Write(++m_messageId);
+                    pkg.Write(m_messageId);
                     pkg.Write(sequence);
                     pkg.Write(i);
                     pkg.Write(parts.Count);
-                    pkg.Write(parts[i]);
+                    pkg.Write(parts.Count == 0 ? new byte[0] : parts[i]);
                     Rpc.Invoke(rpc, pkg);
                 }
             }
