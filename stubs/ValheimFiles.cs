@@ -26,12 +26,13 @@ public static class FileHelpers
 {
     public enum FileSource { Local, Legacy }
 
-    /// <summary>The new file takes the place of the old one, which is kept as oldFile.</summary>
+    /// <summary>The new file takes the place of the old one, which is moved aside to oldFile until that is done.</summary>
     public static void ReplaceOldFile(string path, string newFile, string oldFile, CloudStorageFileGrouping grouping, FileSource source)
     {
         if (File.Exists(oldFile)) File.Delete(oldFile);
         if (File.Exists(path)) File.Move(path, oldFile);
         File.Move(newFile, path);
+        File.Delete(oldFile);
     }
 }
 
