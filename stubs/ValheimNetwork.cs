@@ -254,7 +254,7 @@ public class ZNetPeer
 
 public class ZNet : MonoBehaviour
 {
-    public enum ConnectionStatus { None, Connecting, Connected, ErrorVersion, ErrorDisconnected, ErrorConnectFailed }
+    public enum ConnectionStatus { None, Connecting, Connected, ErrorVersion, ErrorDisconnected }
 
     public static ZNet instance;
     static ConnectionStatus m_connectionStatus;
