@@ -73,17 +73,22 @@ namespace IxdaRen.Core
             return null;
         }
 
-        /// <summary>account_playername -> playername; other names are kept as they are</summary>
+        /// <summary>account_playername -> playername; other names are kept as they are.
+        /// A Steam_id account is followed by the whole player name, any other account runs to the last underscore.</summary>
         public static string NameOf(string fileName)
         {
             var parts = (fileName ?? "").Split(new[] { '_' }, 3);
-            return parts.Length == 3 ? parts[2] : fileName ?? "";
+            if (parts.Length == 3 && parts[0] == "Steam" && parts[1].All(char.IsDigit)) return parts[2];
+            var last = (fileName ?? "").LastIndexOf('_');
+            return last > 0 ? fileName.Substring(last + 1) : fileName ?? "";
         }
 
         public static string AccountOf(string fileName)
         {
             var parts = (fileName ?? "").Split(new[] { '_' }, 3);
-            return parts.Length == 3 ? parts[0] + "_" + parts[1] : "";
+            if (parts.Length == 3 && parts[0] == "Steam" && parts[1].All(char.IsDigit)) return parts[0] + "_" + parts[1];
+            var last = (fileName ?? "").LastIndexOf('_');
+            return last > 0 ? fileName.Substring(0, last) : "";
         }
     }
 

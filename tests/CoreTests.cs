@@ -152,6 +152,10 @@ namespace IxdaRen.Tests
             Assert.Null(CharacterQuery.Resolve(files, "@", out error));
             Assert.Equal("не указан персонаж", error);
             Assert.Equal("Steam_1", CharacterQuery.AccountOf("Steam_1_astrid"));
+            Assert.Equal("a_b_c", CharacterQuery.NameOf("Steam_765_a_b_c"));
+            Assert.Equal("alice_astrid", CharacterQuery.Resolve(new[] { "alice_astrid", "host_x_y_bjorn" }, "Astrid", out _));
+            Assert.Equal("host_x_y_bjorn", CharacterQuery.Resolve(new[] { "alice_astrid", "host_x_y_bjorn" }, "Bjorn", out _));
+            Assert.Equal("host_x_y", CharacterQuery.AccountOf("host_x_y_bjorn"));
         }
 
         [Fact]
