@@ -77,10 +77,8 @@ namespace IxdaRen.Core
         /// A Steam_id account is followed by the whole player name, any other account runs to the last underscore.</summary>
         public static string NameOf(string fileName)
         {
-            var parts = (fileName ?? "").Split(new[] { '_' }, 3);
-            if (parts.Length == 3 && parts[0] == "Steam" && parts[1].All(char.IsDigit)) return parts[2];
-            var last = (fileName ?? "").LastIndexOf('_');
-            return last > 0 ? fileName.Substring(last + 1) : fileName ?? "";
+            var account = AccountOf(fileName);
+            return account != "" ? fileName.Substring(account.Length + 1) : fileName ?? "";
         }
 
         public static string AccountOf(string fileName)
