@@ -132,8 +132,8 @@ namespace IxdaRen
                     return "перенос закрыт";
                 }
                 return ImportWindow.IsOpen(until, DateTime.Now)
-                    ? "перенос открыт до " + until.Value.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)
-                    : "перенос закрыт (срок " + until.Value.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) + " прошёл)";
+                    ? "перенос открыт до " + until.Value.ToString(ImportWindow.Format, CultureInfo.InvariantCulture)
+                    : "перенос закрыт (срок " + until.Value.ToString(ImportWindow.Format, CultureInfo.InvariantCulture) + " прошёл)";
             }
             catch (FormatException)
             {
@@ -369,7 +369,7 @@ namespace IxdaRen
         static string Skill(string file, string skill, string level, string admin)
         {
             if (!Enum.TryParse(skill, true, out Skills.SkillType type)
-                || type == Skills.SkillType.None || (int)type == 999)
+                || type == Skills.SkillType.None || type == Skills.SkillType.All)
             {
                 return "навык «" + skill + "» не найден; навыки: " + string.Join(", ",
                     Enum.GetNames(typeof(Skills.SkillType)).Where(n => n != "None" && n != "All"));
@@ -431,7 +431,7 @@ namespace IxdaRen
                         return "укажите дату: import until 2027-01-31 23:59";
                     }
                     PluginConfig.ImportUntil.Value =
-                        until.Value.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
+                        until.Value.ToString(ImportWindow.Format, CultureInfo.InvariantCulture);
                     Plugin.Log.LogInfo("Персонажи: " + admin + ": перенос до " + PluginConfig.ImportUntil.Value);
                     return ImportState() + " (записано в cfg)";
                 default:

@@ -517,7 +517,7 @@ namespace IxdaRen.Core
 
                 view.SkillsStart = (int)source.Position;
                 var skillsVersion = reader.ReadInt32();
-                if (skillsVersion != 2) throw new InvalidDataException($"skills version {skillsVersion}");
+                if (skillsVersion != PlayerDataStrip.SkillsVersion) throw new InvalidDataException($"skills version {skillsVersion}");
                 Read(reader, () => view.Skills.Add(new SkillInfo
                 {
                     Type = reader.ReadInt32(), Level = reader.ReadSingle(), Accumulator = reader.ReadSingle()
@@ -559,7 +559,7 @@ namespace IxdaRen.Core
             using (var writer = new BinaryWriter(target, Utf8))
             {
                 writer.Write(data, 0, view.SkillsStart);
-                writer.Write(2);
+                writer.Write(PlayerDataStrip.SkillsVersion);
                 writer.Write(skills.Count);
                 foreach (var s in skills) { writer.Write(s.Type); writer.Write(s.Level); writer.Write(s.Accumulator); }
                 writer.Write(data, view.SkillsEnd, data.Length - view.SkillsEnd);

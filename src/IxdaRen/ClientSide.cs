@@ -40,12 +40,12 @@ namespace IxdaRen
         public static void Register(ZNetPeer serverPeer)
         {
             Reset();
-            serverPeer.m_rpc.Register<ZPackage>("IxdaRen_Load", OnLoad);
+            serverPeer.m_rpc.Register<ZPackage>(Transport.RpcLoad, OnLoad);
         }
 
         public static void SayHello(ZRpc rpc)
         {
-            rpc.Invoke("IxdaRen_Hello", Plugin.Version);
+            rpc.Invoke(Transport.RpcHello, Plugin.Version);
         }
 
         // The peer-info exchange means the connection is usable.
@@ -79,7 +79,7 @@ namespace IxdaRen
             {
                 Plugin.Log.LogError("the server did not send the character in " +
                     PluginConfig.ServerCopyTimeoutSeconds.Value.ToString("0") + " s");
-                Fail(7104);
+                Fail(Texts.ErrTimeout);
             }
             return false;
         }
@@ -113,11 +113,11 @@ namespace IxdaRen
             {
                 // SavePlayerProfile(true, false) is synchronous by design; this bounds how
                 // long a quit can be held: one RPC, whose completion is flushed below.
-                Transport.SendBlocking(peer, "IxdaRen_Save", ++_sequence, data);
+                Transport.SendBlocking(peer, Transport.RpcSave, ++_sequence, data);
             }
             else
             {
-                Transport.SendAsync(peer, "IxdaRen_Save", ++_sequence, data);
+                Transport.SendAsync(peer, Transport.RpcSave, ++_sequence, data);
             }
             _lastPush = _lastFullSave = Time.realtimeSinceStartup;
             _changedSinceFullSave = false;
@@ -168,9 +168,7 @@ namespace IxdaRen
             if (_importNoticeDue && !Game.instance.InIntro(false))
             {
                 _importNoticeDue = false;
-                Player.m_localPlayer.Message(MessageHud.MessageType.Center,
-                    "Персонаж перенесён в новый мир: вещи, рецепты, сила Форсакена и еда сброшены, " +
-                    "навыки сохранены.");
+                Player.m_localPlayer.Message(MessageHud.MessageType.Center, Texts.Imported);
             }
 
             if (_firstSaveDue && now - _spawnedAt >= FirstSaveDelaySeconds)
@@ -230,7 +228,7 @@ namespace IxdaRen
             }
             ZPackage pkg = new ZPackage();
             Player.m_localPlayer.Save(pkg);     // content only; no network side effect
-            Transport.SendAsync(peer, "IxdaRen_Live", ++_sequence, pkg.GetArray());
+            Transport.SendAsync(peer, Transport.RpcLive, ++_sequence, pkg.GetArray());
             _lastLive = _lastPush = now;
             _inventoryDirty = _skillsDirty = false;
         }
@@ -249,7 +247,7 @@ namespace IxdaRen
             catch (Exception ex)
             {
                 Plugin.Log.LogError("server copy: " + ex);
-                Fail(7103);
+                Fail(Texts.ErrServerCopyBroken);
             }
         }
 
@@ -269,7 +267,7 @@ namespace IxdaRen
             if (mode == LoadMode.ImportFailed)
             {
                 Plugin.Log.LogInfo("the server could not import this character");
-                Fail(7105);
+                Fail(Texts.ErrImportFailed);
                 return;
             }
             int worldDataCount = WorldDataRef(profile)?.Count ?? 0;
@@ -285,7 +283,7 @@ namespace IxdaRen
                     return;
                 case JoinDecision.RefuseHasProgress:
                     Plugin.Log.LogInfo("no server copy and the character has progress elsewhere: refused");
-                    Fail(7102);
+                    Fail(Texts.ErrHasProgress);
                     return;
             }
 
@@ -302,7 +300,7 @@ namespace IxdaRen
                 {
                     Plugin.Log.LogError("server copy refused by the game's loader (" + data.Length +
                         " B); local file untouched");
-                    Fail(7103);
+                    Fail(Texts.ErrServerCopyBroken);
                     return;
                 }
 
@@ -319,7 +317,7 @@ namespace IxdaRen
                 if (!profile.Load())
                 {
                     Plugin.Log.LogError("server copy written but the profile did not load");
-                    Fail(7103);
+                    Fail(Texts.ErrServerCopyBroken);
                     return;
                 }
                 BecomeReady();
@@ -354,13 +352,13 @@ namespace IxdaRen
             if (!Transport.Connected(peer))
             {
                 Plugin.Log.LogError("import offered, but the server connection is gone");
-                Fail(7105);
+                Fail(Texts.ErrImportFailed);
                 return;
             }
             byte[] data = ReadLocalProfile(profile);
             Current = State.Importing;
             _waitingSince = Time.realtimeSinceStartup;
-            Transport.SendAsync(peer, "IxdaRen_Import", ++_sequence, data);
+            Transport.SendAsync(peer, Transport.RpcImport, ++_sequence, data);
             Plugin.Log.LogInfo("character with progress sent for import (" + data.Length + " B)");
         }
 
@@ -437,7 +435,7 @@ namespace IxdaRen
             using (FileReader reader = new FileReader(profile.GetPath(), profile.m_fileSource))
             {
                 int length = reader.m_binary.ReadInt32();
-                if (length <= 0 || length > 64 * 1024 * 1024)
+                if (length <= 0 || length > ProfileFile.MaxDataLength)
                 {
                     throw new IOException("implausible profile length " + length);
                 }

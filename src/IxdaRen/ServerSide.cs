@@ -16,10 +16,7 @@ namespace IxdaRen
     internal static class ServerSide
     {
         private const string IncomingPrefix = "elralix-incoming_";
-        private const string ModVersion = "0.2.1";
         private const string Extension = ".fch";
-        private const long LoadImportDone = 2;
-        private const long LoadImportFailed = 3;
 
         /// <summary>true only on a dedicated server.</summary>
         public static bool Active
@@ -58,15 +55,15 @@ namespace IxdaRen
         {
             if (Greeted.Contains(rpc)) return true;
             var name = rpc.GetSocket()?.GetHostName() ?? "?";
-            Plugin.Log.LogWarning("refused " + name + ": no IxdaRen " + ModVersion + " on the client");
+            Plugin.Log.LogWarning("refused " + name + ": no IxdaRen " + Plugin.Version + " on the client");
             rpc.Invoke("Error", (int)ZNet.ConnectionStatus.ErrorVersion);
             return false;
         }
 
         private static void OnHello(ZRpc rpc, string version)
         {
-            if (VersionsMatch(version, ModVersion)) { Greeted.Add(rpc); return; }
-            Plugin.Log.LogWarning(rpc.GetSocket()?.GetHostName() + ": client has IxdaRen " + version + ", server " + ModVersion);
+            if (VersionsMatch(version, Plugin.Version)) { Greeted.Add(rpc); return; }
+            Plugin.Log.LogWarning(rpc.GetSocket()?.GetHostName() + ": client has IxdaRen " + version + ", server " + Plugin.Version);
         }
 
         // Resource-only changes keep the transfer format and need no install from players.
@@ -211,12 +208,12 @@ namespace IxdaRen
                 if (!session.ImportOffered) { Plugin.Log.LogWarning(session.FileName + ": import not offered on this connection, ignored"); return; }
                 session.ImportOffered = false;
                 var profile = Import(session, data, sequence);
-                Transport.SendAsync(session.Peer, Transport.RpcLoad, LoadImportDone, profile);
+                Transport.SendAsync(session.Peer, Transport.RpcLoad, (int)LoadMode.Imported, profile);
             }
             catch (Exception e)
             {
                 Plugin.Log.LogError(session.FileName + ": import failed: " + e.Message);
-                Transport.SendAsync(session.Peer, Transport.RpcLoad, LoadImportFailed, null);
+                Transport.SendAsync(session.Peer, Transport.RpcLoad, (int)LoadMode.ImportFailed, null);
             }
         }
 

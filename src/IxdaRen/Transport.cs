@@ -18,7 +18,6 @@ namespace IxdaRen
         public const string RpcHello = "IxdaRen_Hello";
         public const string RpcImport = "IxdaRen_Import";
 
-        private const int PartSize = 200000;
         private const int MaxMessageSize = 64 * 1024 * 1024;
         private const int SendQueueLimit = 100000;           // bytes queued before the next part waits
         private const float SendTimeoutSeconds = 30f;        // a queue that never drains gives up on the peer
@@ -35,7 +34,7 @@ namespace IxdaRen
             var id = ++_messageId;
             var chunks = payload == null || payload.Length == 0
                 ? new List<byte[]>()
-                : Core.Chunks.Split(Core.Chunks.Deflate(payload), PartSize);
+                : Core.Chunks.Split(Core.Chunks.Deflate(payload), Core.Chunks.PartSize);
             if (chunks.Count == 0) { Invoke(peer, rpc, id, sequence, 0, 0, new byte[0]); yield return true; yield break; }
             var deadline = Time.realtimeSinceStartup + SendTimeoutSeconds;
             for (var i = 0; i < chunks.Count; i++)
