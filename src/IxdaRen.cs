@@ -283,7 +283,6 @@ namespace IxdaRen.Core
 
         public LiveSnapshot TakePending()
         {
-            if (Pending == null) return null;
             return Pending;
         }
 

@@ -1,10 +1,9 @@
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
-using Jotunn.Utils;
 using UnityEngine;
 using HarmonyLib;
 using IxdaRen.Core;
@@ -242,7 +241,7 @@ namespace IxdaRen
                 {
                     return;
                 }
-                Apply(rpc, data, (LoadMode)(int)info);
+                Apply(rpc, data, (LoadMode)info);
             }
             catch (Exception ex)
             {
@@ -347,8 +346,7 @@ namespace IxdaRen
         // The character with progress goes out for import; the answer arrives as a normal LOAD.
         static void SendImport(ZRpc rpc, PlayerProfile profile)
         {
-            ZNetPeer peer = System.Linq.Enumerable.FirstOrDefault(ZNet.instance.GetPeers(),
-                p => p != null && p.m_rpc == rpc);
+            ZNetPeer peer = ZNet.instance.GetPeers().FirstOrDefault(p => p != null && p.m_rpc == rpc);
             if (!Transport.Connected(peer))
             {
                 Plugin.Log.LogError("import offered, but the server connection is gone");

@@ -1,9 +1,7 @@
 using System;
 using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using Jotunn.Configs;
 using Jotunn.Utils;
 namespace IxdaRen
 {

@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using BepInEx.Logging;
 using HarmonyLib;
 using IxdaRen.Core;
-using UnityEngine;
 
 namespace IxdaRen
 {
@@ -275,10 +273,9 @@ namespace IxdaRen
             {
                 Session session;
                 if (!Sessions.TryGetValue(rpc, out session)) return;            // no session on this connection
-                byte[] data;
+                byte[] playerData;
                 long sequence;
-                if (!Transport.Receive(Reassembler, SenderOf(rpc), pkg, out data, out sequence)) return;
-                var playerData = data;
+                if (!Transport.Receive(Reassembler, SenderOf(rpc), pkg, out playerData, out sequence)) return;
                 if (!ProfileFile.IsPlausiblePlayerData(session.StoredPlayerData, playerData))
                 {
                     Plugin.Log.LogWarning(session.FileName + ": implausible live state (" + playerData.Length

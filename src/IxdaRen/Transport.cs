@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using BepInEx.Logging;
-using IxdaRen.Core;
 using UnityEngine;
 
 namespace IxdaRen

@@ -90,7 +90,7 @@ namespace Elralix.Admin
             pkg2.Write(requestId);
             pkg2.Write(reply.Code);
             pkg2.Write(AdminProtocol.Truncate(reply.Text));
-            rpc.Invoke(AdminProtocol.ReplyRpc, new object[] { pkg2 });
+            rpc.Invoke(AdminProtocol.ReplyRpc, pkg2);
         }
 
         private static void LogThrottled(ZRpc rpc, string message)
