@@ -297,8 +297,8 @@ namespace IxdaRen
             {
                 return "не хватает аргументов; справка: elralix chars help";
             }
-            string failed = string.Join(" ", c.Args.Take(c.Args.Count - extraArgs));
-            string file = CharacterQuery.Resolve(Files(), failed, out string error);
+            string query = string.Join(" ", c.Args.Take(c.Args.Count - extraArgs));
+            string file = CharacterQuery.Resolve(Files(), query, out string error);
             return file != null ? action(file) : error;
         }
 

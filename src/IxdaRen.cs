@@ -163,18 +163,18 @@ namespace IxdaRen.Core
             if (total > MaxParts || index < 0 || index >= total || part == null)
                 throw new InvalidDataException("bad part " + index + "/" + total);
 
-            var key2 = sender + ":" + messageId;
-            if (!_entries.TryGetValue(key2, out var entry))
+            var messageKey = sender + ":" + messageId;
+            if (!_entries.TryGetValue(messageKey, out var entry))
             {
                 entry = new Entry { Total = total, Expires = now + ExpirySeconds };
-                _entries[key2] = entry;
+                _entries[messageKey] = entry;
             }
             if (entry.Total != total) throw new InvalidDataException("part count changed for message " + messageId);
 
             entry.Parts[index] = part;
             if (entry.Parts.Count < entry.Total) return null;
 
-            _entries.Remove(key2);
+            _entries.Remove(messageKey);
             return entry.Parts.Values.SelectMany(p => p).ToArray();
         }
 

@@ -207,14 +207,14 @@ namespace IxdaRen
             {
                 return;     // no RPC of ours to wait for
             }
-            Stopwatch w = Stopwatch.StartNew();
+            Stopwatch watch = Stopwatch.StartNew();
             Transport.TryFlush(socket);
-            while (socket.GetSendQueueSize() > 0 && w.ElapsedMilliseconds < 3000)
+            while (socket.GetSendQueueSize() > 0 && watch.ElapsedMilliseconds < 3000)
             {
                 Thread.Sleep(20);
                 Transport.TryFlush(socket);
             }
-            Plugin.Log.LogInfo("socket close: waited " + w.ElapsedMilliseconds + " ms, " +
+            Plugin.Log.LogInfo("socket close: waited " + watch.ElapsedMilliseconds + " ms, " +
                 socket.GetSendQueueSize() + " B left");
         }
 
@@ -237,11 +237,11 @@ namespace IxdaRen
         {
             try
             {
-                if (!Transport.Receive(Reassembler, "server", pkg, out byte[] data, out long info))
+                if (!Transport.Receive(Reassembler, "server", pkg, out byte[] data, out long mode))
                 {
                     return;
                 }
-                Apply(rpc, data, (LoadMode)info);
+                Apply(rpc, data, (LoadMode)mode);
             }
             catch (Exception ex)
             {

@@ -85,12 +85,12 @@ namespace Elralix.Admin
             }
             if (reply == null) return;
 
-            var pkg2 = new ZPackage();
-            pkg2.Write(AdminProtocol.Version);
-            pkg2.Write(requestId);
-            pkg2.Write(reply.Code);
-            pkg2.Write(AdminProtocol.Truncate(reply.Text));
-            rpc.Invoke(AdminProtocol.ReplyRpc, pkg2);
+            var answer = new ZPackage();
+            answer.Write(AdminProtocol.Version);
+            answer.Write(requestId);
+            answer.Write(reply.Code);
+            answer.Write(AdminProtocol.Truncate(reply.Text));
+            rpc.Invoke(AdminProtocol.ReplyRpc, answer);
         }
 
         private static void LogThrottled(ZRpc rpc, string message)
@@ -112,13 +112,13 @@ namespace Elralix.Admin
             if (refused != null) return refused;
 
             string who = AdminProtocol.ForLog(peer.m_playerName);
-            string peerIp = AdminProtocol.ForLog(peer.m_socket.GetHostName());
+            string peerHost = AdminProtocol.ForLog(peer.m_socket.GetHostName());
             string shown = AdminProtocol.ForLog(AdminProtocol.Shown(module, line));
             bool noCharacter = peer.m_characterID.IsNone();
             bool admin = !noCharacter && ZNet.instance.IsAdmin(peer.m_socket.GetHostName());
             if (!admin)
             {
-                LogThrottled(rpc, "Админ-канал: отказано " + who + " (" + peerIp + "): " + shown);
+                LogThrottled(rpc, "Админ-канал: отказано " + who + " (" + peerHost + "): " + shown);
                 // Персонаж сейчас не в мире: ещё не вошёл или погиб.
                 string why = noCharacter
                     ? "отказано: персонаж не в мире (ещё не вошёл или погиб)"
@@ -129,10 +129,10 @@ namespace Elralix.Admin
             Exception error;
             AdminReply reply = AdminRegistry.Shared.Dispatch(module, line, peer.m_playerName, peer.m_socket.GetHostName(), out error);
             if (error != null)
-                _log.LogError("Админ-канал: " + who + " (" + peerIp + ") → " + shown +
+                _log.LogError("Админ-канал: " + who + " (" + peerHost + ") → " + shown +
                               ": " + AdminProtocol.ForLog(error.Message) + Environment.NewLine + error.StackTrace);
             else
-                _log.LogInfo("Админ-канал: " + who + " (" + peerIp + ") → " + shown +
+                _log.LogInfo("Админ-канал: " + who + " (" + peerHost + ") → " + shown +
                              ": " + AdminProtocol.ForLog(AdminProtocol.FirstLine(reply.Text)));
             return reply;
         }

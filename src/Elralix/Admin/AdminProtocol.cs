@@ -72,13 +72,13 @@ namespace Elralix.Admin
         public static Dictionary<string, string[]> ParseHelp(string text)
         {
             var result = new Dictionary<string, string[]>(StringComparer.Ordinal);
-            foreach (string word in (text ?? "").Replace("\r", "").Split('\n'))
+            foreach (string line in (text ?? "").Replace("\r", "").Split('\n'))
             {
-                int index = word.IndexOf(':');
+                int index = line.IndexOf(':');
                 if (index <= 0) continue;
-                string name = word.Substring(0, index).Trim();
+                string name = line.Substring(0, index).Trim();
                 if (!IsName(name)) continue;
-                result[name] = word.Substring(index + 1).Split(',')
+                result[name] = line.Substring(index + 1).Split(',')
                     .Select(v => v.Trim()).Where(IsName).ToArray();
             }
             return result;

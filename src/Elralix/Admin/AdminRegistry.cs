@@ -99,15 +99,15 @@ namespace Elralix.Admin
             error = null;
             try
             {
-                string m = (module ?? "").Trim().ToLowerInvariant();
-                if (m == "") return new AdminReply(AdminProtocol.Done, AdminProtocol.Truncate(HelpText()));
+                string name = (module ?? "").Trim().ToLowerInvariant();
+                if (name == "") return new AdminReply(AdminProtocol.Done, AdminProtocol.Truncate(HelpText()));
                 var table = Table;
-                Tuple<string[], Func<string, string, string, string>> handler;
-                if (!table.TryGetValue(m, out handler))
+                Tuple<string[], Func<string, string, string, string>> entry;
+                if (!table.TryGetValue(name, out entry))
                     return new AdminReply(AdminProtocol.NoModule,
-                        "модуля " + m + " нет на сервере; есть: " +
+                        "модуля " + name + " нет на сервере; есть: " +
                         (table.Count == 0 ? "ничего" : string.Join(", ", Modules().ToArray())));
-                string text = handler.Item2((line ?? "").Trim(), adminName ?? "", adminId ?? "");
+                string text = entry.Item2((line ?? "").Trim(), adminName ?? "", adminId ?? "");
                 return new AdminReply(AdminProtocol.Done, AdminProtocol.Truncate(string.IsNullOrEmpty(text) ? "готово" : text));
             }
             catch (Exception ex)
