@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using IxdaRen.Core;
@@ -76,6 +77,54 @@ namespace IxdaRen.Tests
             Assert.Throws<InvalidDataException>(() => reassembler.Add("e", 1, 4, 4, parts[1], 0));
             Assert.Equal(data, Chunks.Inflate(Chunks.Deflate(data)));
             Assert.Throws<InvalidDataException>(() => Chunks.Inflate(Chunks.Deflate(data), 999));
+        }
+
+        [Fact]
+        public void SendGoesOnWhileTheQueueKeepsDrainingPastTheTimeout()
+        {
+            Host.Fresh();
+            var data = new byte[700_000];
+            new Random(1).NextBytes(data);   // four parts that do not deflate, queued over some 33 s
+            var socket = new SlowSocket();
+            Transport.SendBlocking(new ZNetPeer(socket), Transport.RpcSave, 1, data);
+            var reassembler = new Reassembler();
+            byte[] received = null;
+            foreach (ZPackage pkg in socket.Sent)
+            {
+                pkg.ReadString();
+                Transport.Receive(reassembler, "slow", pkg.ReadPackage(), out received, out long sequence);
+            }
+            Assert.Equal(data, received);
+        }
+
+        /// <summary>A connection whose send queue drains steadily at 15 kB/s.</summary>
+        sealed class SlowSocket : ISocket
+        {
+            readonly Stopwatch m_clock = Stopwatch.StartNew();
+            double m_queued;
+            double m_drainedAt;
+            public readonly List<ZPackage> Sent = new List<ZPackage>();
+
+            public bool IsConnected() { return true; }
+            public string GetHostName() { return "slow"; }
+            public int GetSendQueueSize() { Drain(); return (int)m_queued; }
+            public void Flush() { }
+            public ZPackage Recv() { return null; }
+            public void Close() { }
+
+            public void Send(ZPackage pkg)
+            {
+                Drain();
+                m_queued += pkg.GetArray().Length;
+                Sent.Add(new ZPackage(pkg.GetArray()));
+            }
+
+            void Drain()
+            {
+                double now = m_clock.Elapsed.TotalSeconds;
+                m_queued = Math.Max(0, m_queued - (now - m_drainedAt) * 15_000);
+                m_drainedAt = now;
+            }
         }
 
         [Fact]

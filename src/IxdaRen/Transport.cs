@@ -35,10 +35,14 @@ namespace IxdaRen
                 : Core.Chunks.Split(Core.Chunks.Deflate(payload), Core.Chunks.PartSize);
             if (chunks.Count == 0) { Invoke(peer, rpc, id, sequence, 0, 0, new byte[0]); yield return true; yield break; }
             var deadline = Time.realtimeSinceStartup + SendTimeoutSeconds;
+            var lastQueueSize = int.MaxValue;
             for (var i = 0; i < chunks.Count; i++)
             {
                 while (Connected(peer) && peer.m_socket.GetSendQueueSize() > SendQueueLimit)
                 {
+                    var queueSize = peer.m_socket.GetSendQueueSize();
+                    if (queueSize < lastQueueSize) deadline = Time.realtimeSinceStartup + SendTimeoutSeconds;   // still draining
+                    lastQueueSize = queueSize;
                     if (Time.realtimeSinceStartup > deadline)
                     {
                         Plugin.Log.LogWarning(rpc + ": send queue did not drain in " + SendTimeoutSeconds.ToString("0") + " s, stopped at " + i + "/" + chunks.Count);
